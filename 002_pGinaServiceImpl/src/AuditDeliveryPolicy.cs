@@ -5,7 +5,6 @@ using System.Net;
 using System.Text;
 using log4net;
 using Newtonsoft.Json.Linq;
-using pGina.Core;
 
 namespace pGina.Service.Impl
 {
