@@ -44,7 +44,7 @@ namespace pGina.Tests
 
         private static List<JObject> Sent(CloudStub cloud)
         {
-            return cloud.Records.Select(JObject.Parse).ToList();
+            return cloud.Output.Select(JObject.Parse).ToList();
         }
 
         [Fact]
@@ -139,7 +139,7 @@ namespace pGina.Tests
                 service.Start();
                 service.Stop();
 
-                Assert.Empty(cloud.Records);
+                Assert.Empty(cloud.Output);
                 Assert.Equal(0, InstallationEventQueue.Instance.Count);
                 Assert.Equal("UPGRADE_SUCCESS", (string)Assert.Single(InstallAuditRows())["audit"]["eventType"]);
             }

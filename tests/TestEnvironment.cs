@@ -84,74 +84,59 @@ namespace pGina.Tests
     }
 
     /// <summary>
-    /// Runs the cloud stand-in (stubs/cloud_stub.py) on a free loopback port and collects the
-    /// audit records it prints.
+    /// Runs a stand-in server from stubs/ on a free loopback port and collects what it prints.
     /// </summary>
-    internal sealed class CloudStub : IDisposable
+    internal class StubServer : IDisposable
     {
-        public const string CustomerKey = "customer-1";
-        public const string ApiKey = "api-key-1";
-
         private readonly Process m_process;
-        private readonly List<string> m_records = new List<string>();
+        private readonly List<string> m_output = new List<string>();
 
-        public CloudStub(string version = "5.3.0", int port = 0)
+        protected StubServer(string script, Func<int, string> arguments, int port)
         {
             Port = port == 0 ? TestEnvironment.FreePort() : port;
-            var start = new ProcessStartInfo("python3",
-                $"\"{TestEnvironment.RepositoryFile("stubs/cloud_stub.py")}\" {Port} --customer {CustomerKey}:{ApiKey} --user jane@example.com=jdoe --version {version}")
+            var start = new ProcessStartInfo("python3", $"\"{TestEnvironment.RepositoryFile(script)}\" {Port} {arguments(Port)}")
             {
                 UseShellExecute = false,
-                RedirectStandardOutput = true
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
             };
             m_process = Process.Start(start);
             m_process.OutputDataReceived += (sender, e) =>
             {
                 if (!string.IsNullOrEmpty(e.Data))
                 {
-                    lock (m_records)
+                    lock (m_output)
                     {
-                        m_records.Add(e.Data);
+                        m_output.Add(e.Data);
                     }
                 }
             };
+            m_process.ErrorDataReceived += (sender, e) => { };
             m_process.BeginOutputReadLine();
+            m_process.BeginErrorReadLine();
             WaitUntilListening();
         }
 
         public int Port { get; }
 
-        public string Host => $"http://127.0.0.1:{Port}/moas";
-
         /// <summary>
-        /// The audit records stored so far, one JSON text each.
+        /// The lines printed on stdout so far.
         /// </summary>
-        public List<string> Records
+        public List<string> Output
         {
             get
             {
                 Thread.Sleep(200);
-                lock (m_records)
+                lock (m_output)
                 {
-                    return new List<string>(m_records);
+                    return new List<string>(m_output);
                 }
             }
         }
 
-        /// <summary>
-        /// Points the plugin settings that the clients read at this stand-in.
-        /// </summary>
-        public CloudStub Configure()
-        {
-            TestEnvironment.SetPluginValue("Host", Host);
-            TestEnvironment.SetPluginValue("CustomerKey", CustomerKey);
-            TestEnvironment.SetPluginValue("APIKey", ApiKey);
-            return this;
-        }
-
         private void WaitUntilListening()
         {
-            for (int i = 0; i < 100; i++)
+            for (int i = 0; i < 300 && !m_process.HasExited; i++)
             {
                 try
                 {
@@ -166,7 +151,7 @@ namespace pGina.Tests
                 }
             }
 
-            throw new TimeoutException("cloud stand-in did not start");
+            throw new TimeoutException("stand-in did not start");
         }
 
         public void Dispose()
@@ -178,6 +163,33 @@ namespace pGina.Tests
 
             m_process.WaitForExit();
             m_process.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// The cloud stand-in (stubs/cloud_stub.py); its output is the audit records it stored.
+    /// </summary>
+    internal sealed class CloudStub : StubServer
+    {
+        public const string CustomerKey = "customer-1";
+        public const string ApiKey = "api-key-1";
+
+        public CloudStub(string version = "5.3.0", int port = 0)
+            : base("stubs/cloud_stub.py", p => $"--customer {CustomerKey}:{ApiKey} --user jane@example.com=jdoe --version {version}", port)
+        {
+        }
+
+        public string Host => $"http://127.0.0.1:{Port}/moas";
+
+        /// <summary>
+        /// Points the plugin settings that the clients read at this stand-in.
+        /// </summary>
+        public CloudStub Configure()
+        {
+            TestEnvironment.SetPluginValue("Host", Host);
+            TestEnvironment.SetPluginValue("CustomerKey", CustomerKey);
+            TestEnvironment.SetPluginValue("APIKey", ApiKey);
+            return this;
         }
     }
 }
