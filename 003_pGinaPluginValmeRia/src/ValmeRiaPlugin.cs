@@ -146,6 +146,9 @@ namespace pGina.Plugin.ValmeRia
                 }
             }
 
+            // Hands the connection back to the pool whatever the status.
+            response?.Close();
+
             // Save the status for later, when we know if we authenticated the user or not.
             properties.AddTrackedSingle(result);
             return new BooleanResult { Success = result.Status == AuthenticationStatus.Success, Message = result.Message };
