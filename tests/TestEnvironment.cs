@@ -175,7 +175,7 @@ namespace pGina.Tests
         public const string ApiKey = "api-key-1";
 
         public CloudStub(string version = "5.3.0", int port = 0)
-            : base("stubs/cloud_stub.py", p => $"--customer {CustomerKey}:{ApiKey} --user jane@example.com=jdoe --version {version}", port)
+            : base("stubs/cloud_stub.py", p => $"--customer {CustomerKey}:{ApiKey} --user jane@example.com=jdoe --user \"EXAMPLE\\jane=jane\" --version {version}", port)
         {
         }
 

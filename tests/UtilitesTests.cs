@@ -18,6 +18,7 @@ namespace pGina.Tests
                 var known = new Utilites().fetchUsername("Jane@Example.com");
                 Assert.True(known.Success);
                 Assert.Equal("jdoe", known.Message);
+                Assert.Equal("jane", new Utilites().fetchUsername(@"EXAMPLE\jane").Message);
 
                 var unknown = new Utilites().fetchUsername("nobody@example.com");
                 Assert.False(unknown.Success);

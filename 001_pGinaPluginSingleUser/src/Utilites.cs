@@ -44,8 +44,8 @@ namespace pGina.Plugin.SingleUser
             var urlPath = "/api/admin/users/get";
             m_logger.Debug("Calling melroNix API for Fetching user email");
             string reqData = "{" +
-                            "\"customerKey\":\"" + customerKey + "\"," +
-                            "\"username\":\"" + username + "\"" +
+                            "\"customerKey\":" + JsonConvert.ToString(customerKey) + "," +
+                            "\"username\":" + JsonConvert.ToString(username) +
                             "}";
 
             try
