@@ -58,6 +58,11 @@ namespace pGina.Tests
             computer.ComputeDeltas(JObject.Parse("{'config':{'forceMfaEnabled':false},'device':{}}"), ref installState, ref configState, ref deviceState, false);
             Assert.Same(installAfterInstallEntry, installState);
             Assert.False((bool)configState["forceMfaEnabled"]);
+
+            JObject configBeforeDeviceUpdate = configState;
+            computer.ComputeDeltas(JObject.Parse("{'device':{'deviceName':'newer'}}"), ref installState, ref configState, ref deviceState, false);
+            Assert.Same(configBeforeDeviceUpdate, configState);
+            Assert.Equal("newer", (string)deviceState["deviceName"]);
         }
 
         [Fact]

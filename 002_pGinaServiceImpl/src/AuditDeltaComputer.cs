@@ -83,17 +83,25 @@ namespace pGina.Service.Impl
                 return;
             }
 
-            // For configuration and device updates, compute both config and device deltas
-            var configEntry = entry["config"] as JObject ?? new JObject();
-            var deviceEntry = entry["device"] as JObject ?? new JObject();
+            // For configuration and device updates, compute the config and device deltas of the
+            // sections the entry carries; a missing section keeps its state.
+            var configEntry = entry["config"] as JObject;
+            var deviceEntry = entry["device"] as JObject;
 
-            configEntry["configurationDetailsDelta"] = ComputeConfigDelta(configEntry, configState);
-            deviceEntry["deviceDetailsDelta"] = ComputeDeviceDelta(deviceEntry, deviceState);
+            if (configEntry != null)
+            {
+                configEntry["configurationDetailsDelta"] = ComputeConfigDelta(configEntry, configState);
+            }
+
+            if (deviceEntry != null)
+            {
+                deviceEntry["deviceDetailsDelta"] = ComputeDeviceDelta(deviceEntry, deviceState);
+            }
 
             // Non-install entries never touch installState, so the install baseline only moves on
             // the next install entry.
-            configState = (configEntry.DeepClone() as JObject) ?? configState;
-            deviceState = (deviceEntry.DeepClone() as JObject) ?? deviceState;
+            configState = (configEntry?.DeepClone() as JObject) ?? configState;
+            deviceState = (deviceEntry?.DeepClone() as JObject) ?? deviceState;
         }
 
         /// <summary>
