@@ -57,7 +57,7 @@ namespace pGina.Service.Impl
 
                     // This setting is kept out of RootDefaults, so an unset timeout is reported as
                     // an empty string rather than a boolean default.
-                    string rememberLoginTimeout = ReadRegistryString(key, "RememberLoginTimeout", string.Empty);
+                    string rememberLoginTimeout = ReadRegistryString(key, "RememberLoginTimeout", string.Empty, isFlag: false);
                     jsonOutput["RememberLoginTimeout"] = new JObject
                     {
                         ["description"] = GetConfigurationDescription("RememberLoginTimeout"),
@@ -216,7 +216,7 @@ namespace pGina.Service.Impl
             }
         }
 
-        private string ReadRegistryString(RegistryKey key, string valueName, string defaultValue)
+        private string ReadRegistryString(RegistryKey key, string valueName, string defaultValue, bool isFlag = true)
         {
             try
             {
@@ -231,6 +231,10 @@ namespace pGina.Service.Impl
                 // Blank or whitespace-only strings count as unset and get the default.
                 if (string.IsNullOrWhiteSpace(stringValue))
                     return defaultValue;
+
+                // A setting that is not a flag, such as a timeout of 1 minute, keeps its text.
+                if (!isFlag)
+                    return stringValue;
 
                 // Registry DWORDs arrive as numbers, so a DWORD of 1 becomes "1" and is reported
                 // as "True", just like the string "true" in any case. Other text, such as "30", is
