@@ -15,6 +15,7 @@ namespace pGina.Service.Impl
         private ILog m_logger = LogManager.GetLogger("pGina.RegistryMonitor");
         private Thread m_monitorThread;
         private bool m_stopRequested;
+        private readonly ManualResetEvent m_stopEvent = new ManualResetEvent(false);
         private string m_registryPath;
         private Dictionary<string, string> m_cachedValues = new Dictionary<string, string>();
         private readonly object m_cacheLock = new object();           
@@ -53,9 +54,10 @@ namespace pGina.Service.Impl
             // Cache initial values
             CacheCurrentValues();
 
-            // The flag is reset so the monitor can be restarted after Stop. It is not volatile;
-            // the thread rereads it only at the tops of its loops.
+            // The flag and the stop event are reset so the monitor can be restarted after Stop.
+            // The flag is not volatile; the thread rereads it only at the tops of its loops.
             m_stopRequested = false;
+            m_stopEvent.Reset();
             m_monitorThread = new Thread(MonitorRegistryChanges);
             m_monitorThread.IsBackground = true;
             m_monitorThread.Start();
@@ -70,6 +72,7 @@ namespace pGina.Service.Impl
         {
             m_logger.InfoFormat("Stopping registry monitor");
             m_stopRequested = true;
+            m_stopEvent.Set();
 
             if (m_monitorThread != null && m_monitorThread.IsAlive)
             {
@@ -111,7 +114,7 @@ namespace pGina.Service.Impl
                             m_logger.WarnFormat("Registry key not found: {0}", m_registryPath);
                             // If the key is missing, the loop polls every 5 seconds until it
                             // exists, and it does not register any notification meanwhile.
-                            Thread.Sleep(5000); // Wait before retrying
+                            m_stopEvent.WaitOne(5000); // Wait before retrying, or until Stop
                             continue;
                         }
 
@@ -133,7 +136,7 @@ namespace pGina.Service.Impl
                             if (result != 0)
                             {
                                 m_logger.ErrorFormat("RegNotifyChangeKeyValue failed with error code: {0}", result);
-                                Thread.Sleep(5000);
+                                m_stopEvent.WaitOne(5000);
                                 continue;
                             }
 
@@ -142,11 +145,9 @@ namespace pGina.Service.Impl
                             // Wait for change or stop request (with timeout for periodic checks)
                             while (!m_stopRequested)
                             {
-                                // The 30 second timeout exists only so m_stopRequested gets
-                                // rechecked. A stop request waits up to this long, which is longer
-                                // than the 5 second Join in Stop, so a blocked thread is usually
-                                // aborted rather than exiting on its own.
-                                if (eventHandle.WaitOne(30000)) // 30 second timeout
+                                // Stop sets m_stopEvent, which ends the wait at once; the 30
+                                // second timeout only rechecks m_stopRequested.
+                                if (WaitHandle.WaitAny(new WaitHandle[] { eventHandle, m_stopEvent }, 30000) == 0) // 30 second timeout
                                 {
                                     m_logger.InfoFormat("Registry change detected!");
                                     HandleRegistryChange();
@@ -169,7 +170,7 @@ namespace pGina.Service.Impl
                 catch (Exception e)
                 {
                     m_logger.ErrorFormat("Error in registry monitor loop: {0}", e);
-                    Thread.Sleep(5000); // Wait before retrying
+                    m_stopEvent.WaitOne(5000); // Wait before retrying, or until Stop
                 }
             }
 
