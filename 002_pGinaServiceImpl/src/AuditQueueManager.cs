@@ -311,12 +311,19 @@ namespace pGina.Service.Impl
                         m_logger.InfoFormat("Removed {0} defected audit(s) from file", removedFromFile);
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                m_logger.ErrorFormat("Error removing defected audits from file: {0}", ex);
+            }
 
+            try
+            {
                 // Store removed payloads in defected audits file
                 if (removedPayloads.Count > 0)
                 {
-                    // This runs even when the audit file is missing or empty, so payloads removed
-                    // from the queue are still stored.
+                    // This runs even when the audit file is missing, empty or failed to be
+                    // rewritten, so payloads removed from the queue are still stored.
                     string defectedAuditsFilePath = AuditConfiguration.GetDefectedAuditsFilePath();
                     m_fileManager.AppendDefectedAuditsToFile(defectedAuditsFilePath, removedPayloads);
                     m_logger.InfoFormat("Stored {0} defected audit(s) in defected audits file: {1}", 
