@@ -1,5 +1,6 @@
 #!/usr/bin/env python3
-"""Stand-in for the ValmeRia user-management server that the authentication plugin (003) calls.
+"""Stand-in for the ValmeRia user-management server that the authentication plugin
+(pGina.Plugin.ValmeRia) calls.
 
 Serves HTTPS on 127.0.0.1 with the users given on its command line (--user NAME:PASSWORD).
 At start it makes a self-signed certificate for localhost with openssl and adds it to Mono's
