@@ -78,7 +78,7 @@ namespace pGina.Plugin.SingleUser
                 webRequest.Headers.Add("Customer-Key", customerKey);
                 webRequest.Headers.Add("Timestamp", timestamp);
                 webRequest.Headers.Add("Authorization", hashValue);
-                m_logger.DebugFormat("API request data - {0}", reqData.ToString());
+                m_logger.DebugFormat("API request data - {0}", reqData);
                 using(var stream = webRequest.GetRequestStream())
                 {
                     using(var sw = new StreamWriter(stream, Encoding.UTF8))

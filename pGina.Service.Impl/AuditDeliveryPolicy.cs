@@ -137,11 +137,6 @@ namespace pGina.Service.Impl
             }
 
             JObject rootObj = root as JObject;
-            if (rootObj == null && root.Type == JTokenType.Object)
-            {
-                rootObj = (JObject)root;
-            }
-
             if (rootObj == null)
             {
                 return AuditSendEligibility.Unknown;

@@ -99,13 +99,7 @@ namespace pGina.Service.Impl
         /// </summary>
         private static JToken Clone(JToken token)
         {
-            JObject obj = token as JObject;
-            if (obj == null)
-            {
-                return token.DeepClone();
-            }
-
-            return obj.DeepClone();
+            return token.DeepClone();
         }
 
         private static string TryGetAuditUuid(JToken token)

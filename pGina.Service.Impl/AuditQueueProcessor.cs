@@ -462,10 +462,9 @@ namespace pGina.Service.Impl
             {
                 try
                 {
-                    var joTok = JObject.Parse(evt.Payload);
-                    var jo = joTok as JObject;
-                    if (jo != null) AuditPayloadCustomerIdRefresher.TryRefreshCustomerId(jo, m_logger);
-                    arr.Add(joTok);
+                    var jo = JObject.Parse(evt.Payload);
+                    AuditPayloadCustomerIdRefresher.TryRefreshCustomerId(jo, m_logger);
+                    arr.Add(jo);
                 }
                 catch (JsonException jsonEx)
                 {

@@ -154,7 +154,6 @@ namespace pGina.Service.Impl
                     {
                         if (obj["Caption"] != null && obj["Version"] != null)
                         {
-                            string caption = obj["Caption"].ToString();
                             string version = obj["Version"].ToString();
                             return "Microsoft Windows NT " + version;
                         }
