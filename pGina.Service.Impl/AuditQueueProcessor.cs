@@ -496,25 +496,25 @@ namespace pGina.Service.Impl
                                 knownUuids.Add(uid);
                         }
 
-                        JArray fileJa = m_fileManager.ReadAuditEntriesFromFile(auditFilePath);
+                        JArray fileEntries = m_fileManager.ReadAuditEntriesFromFile(auditFilePath);
                         int added = 0;
-                        foreach (JToken tok in fileJa)
+                        foreach (JToken tok in fileEntries)
                         {
                             // Non-object file rows are skipped during promotion, while the load
                             // paths enqueue them.
                             if (!(tok is JObject jo))
                                 continue;
-                            JToken auUid = jo["auditUUID"];
-                            string u = auUid != null && auUid.Type == JTokenType.String ? auUid.Value<string>() : null;
-                            if (!string.IsNullOrWhiteSpace(u) && knownUuids.Contains(u))
+                            JToken uuidToken = jo["auditUUID"];
+                            string auditUuid = uuidToken != null && uuidToken.Type == JTokenType.String ? uuidToken.Value<string>() : null;
+                            if (!string.IsNullOrWhiteSpace(auditUuid) && knownUuids.Contains(auditUuid))
                                 continue;
                             string evtType = jo["install"] != null
                                 ? "installation_audit"
                                 : "configuration_audit";
                             InstallationEventQueue.Instance.Enqueue(evtType, jo.ToString(Newtonsoft.Json.Formatting.None));
                             added++;
-                            if (!string.IsNullOrWhiteSpace(u))
-                                knownUuids.Add(u);
+                            if (!string.IsNullOrWhiteSpace(auditUuid))
+                                knownUuids.Add(auditUuid);
                         }
 
                         m_logger.InfoFormat("Promotion: loaded {0} pending audit row(s) from file into queue.", added);

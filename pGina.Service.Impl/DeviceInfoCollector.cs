@@ -959,11 +959,11 @@ namespace pGina.Service.Impl
         {
             try
             {
-                string netbiosDomain = System.Net.NetworkInformation.IPGlobalProperties
+                string dnsDomain = System.Net.NetworkInformation.IPGlobalProperties
                     .GetIPGlobalProperties().DomainName;
-                if (!string.IsNullOrWhiteSpace(netbiosDomain))
+                if (!string.IsNullOrWhiteSpace(dnsDomain))
                 {
-                    return netbiosDomain;
+                    return dnsDomain;
                 }
             }
             catch (Exception ex)
@@ -974,10 +974,10 @@ namespace pGina.Service.Impl
             // Fallback: Environment.UserDomainName.
             try
             {
-                string user = Environment.UserDomainName;
-                if (!string.IsNullOrWhiteSpace(user))
+                string userDomain = Environment.UserDomainName;
+                if (!string.IsNullOrWhiteSpace(userDomain))
                 {
-                    return user;
+                    return userDomain;
                 }
             }
             catch (Exception ex)
